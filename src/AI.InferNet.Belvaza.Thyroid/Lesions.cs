@@ -72,7 +72,7 @@ namespace AI.InferNet.Belvaza.Thyroid
                 throw new ArgumentOutOfRangeException("device", "The expected type of device is:" + AI.Common.EnumDeviceType.CPU.ToString() + ",but got:" + device.ToString() + ".");
             }
 
-            string networkFile = InferenceNetworkUtils.ReadNetworkDataFromFile(netsDir, NetworkName, NetworkHashCode);
+            byte[] networkFile = InferenceNetworkUtils.ReadNetworkDataFromFile(netsDir, NetworkName, NetworkHashCode);
             List<byte[]> fileDataDecrypted = ModelFileHelper.DeserializeModelDatas(networkFile);
             if (fileDataDecrypted.Count != 2)
             {

@@ -12,13 +12,13 @@ namespace AI.InferNet
 
         protected readonly object _modelLocker = new object();
 
-        protected EnumAxisOrder _inputAxisOrder = EnumAxisOrder.NCHW;
+        protected EnumAxisOrder _inputAxisOrder = EnumAxisOrder.CHW;
         protected string _inputVariableName = string.Empty;
         protected int _modelInputW = 0;
         protected int _modelInputH = 0;
         protected int _modelInputC = 0;
 
-        protected EnumAxisOrder _outputAxisOrder = EnumAxisOrder.NCHW;
+        protected EnumAxisOrder _outputAxisOrder = EnumAxisOrder.CHW;
         protected string _outputVariableName = string.Empty;
         protected int _modelOutputW = 0;
         protected int _modelOutputH = 0;
@@ -139,7 +139,7 @@ namespace AI.InferNet
                     _maskRoiIndex, _maskKernelSize
                 );
 
-            if (_inputAxisOrder == EnumAxisOrder.NCHW)
+            if (_inputAxisOrder == EnumAxisOrder.CHW)
             {
                 _inputVariableShape = new int[] { 1, _modelInputC, _modelInputH, _modelInputW };
             }
@@ -150,7 +150,7 @@ namespace AI.InferNet
 
             List<int> shapeList = new List<int>();
             shapeList.Add(1);
-            if (_outputAxisOrder == EnumAxisOrder.NCHW)
+            if (_outputAxisOrder == EnumAxisOrder.CHW)
             {
                 if (_modelOutputC != 0) shapeList.Add(_modelOutputC);
                 if (_modelOutputH != 0) shapeList.Add(_modelOutputH);

@@ -240,7 +240,7 @@ namespace AI.InferNet
                     //determine data adress
                     float[] origMaskData = new float[netInputTSize];
                     Int32 floatLength = 4; //float length
-                    if (axisOrder == EnumAxisOrder.NCHW)
+                    if (axisOrder == EnumAxisOrder.CHW)
                     {
                         Buffer.BlockCopy(
                             detectedResults,
