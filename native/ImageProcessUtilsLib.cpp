@@ -241,28 +241,25 @@ int ExtractRGB24AsColor(StructImageInfo srcImg, float* dstDataPtr, StructExtract
     if (dstDataPtr == nullptr) return NullPointer;
     if (srcImg.channel != 3) return ChannelMismatch;
     const Stats s = CalcStats(srcImg, extractInfo);
-    float mean[3], scale[3], minV[3], maxV[3];
-    for (int i = 0; i < 3; ++i)
-    {
-        const float channelMean[3] = {s.meanB, s.meanG, s.meanR};
-        const float channelStd[3] = {s.stdB, s.stdG, s.stdR};
-        const float channelMin[3] = {s.minB, s.minG, s.minR};
-        const float channelMax[3] = {s.maxB, s.maxG, s.maxR};
-        mean[i] = extractInfo.meanValueType == CalcMeanImage ? s.meanImg : channelMean[i];
-        scale[i] = extractInfo.scaleValueType == CalcStdImage ? s.stdImg : channelStd[i];
-        minV[i] = extractInfo.normalizationType == MinMaxScalingImage ? s.minImg : channelMin[i];
-        maxV[i] = extractInfo.normalizationType == MinMaxScalingImage ? s.maxImg : channelMax[i];
-    }
+    const float channelMean[3] = {s.meanB, s.meanG, s.meanR};
+    const float channelStd[3] = {s.stdB, s.stdG, s.stdR};
+    const float channelMin[3] = {s.minB, s.minG, s.minR};
+    const float channelMax[3] = {s.maxB, s.maxG, s.maxR};
     const int rows = srcImg.height, cols = srcImg.width, layer = rows * cols;
     for (int i = 0; i < 3; ++i)
     {
+        const float mean = extractInfo.meanValueType == CalcMeanImage ? s.meanImg : channelMean[i];
+        const float scale = extractInfo.scaleValueType == CalcStdImage ? s.stdImg : channelStd[i];
+        const bool imageMinMax = extractInfo.normalizationType == MinMaxScalingImage;
+        const float minV = imageMinMax ? s.minImg : channelMin[i];
+        const float maxV = imageMinMax ? s.maxImg : channelMax[i];
         const int outChannel = extractInfo.reverseInputChannels ? i : 2 - i;
         for (int r = 0; r < rows; ++r)
         {
             for (int c = 0; c < cols; ++c)
             {
                 const int pixel = r * cols + c;
-                float value = Transform(srcImg.pData[pixel * 3 + i], mean[i], scale[i], minV[i], maxV[i], extractInfo);
+                float value = Transform(srcImg.pData[pixel * 3 + i], mean, scale, minV, maxV, extractInfo);
                 if (extractInfo.axisOrder == AxisCHW)
                     dstDataPtr[layer * outChannel + pixel] = value;
                 else if (extractInfo.axisOrder == AxisHWC)
