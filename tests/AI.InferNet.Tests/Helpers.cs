@@ -69,7 +69,7 @@ namespace AI.InferNet.Tests
         }
 
         /// <summary>
-        /// Global average pooling, a 1x1 convolution of weights [classes, channels] and bias, optional Softmax,
+        /// Global average pooling, a 1x1 convolution of weights [classes, channels] and bias, Softmax,
         /// Flatten: output [1, classes].
         /// </summary>
         public static byte[] Classifier(string input, int channels, int size, string output, float[,] weights, float[] bias)
@@ -78,8 +78,9 @@ namespace AI.InferNet.Tests
             GraphProto graph = StandInModel.NewGraph(input, new long[] { 1, channels, size, size }, output, new long[] { 1, classes });
             graph.Node.Add(StandInModel.Node("GlobalAveragePool", new[] { input }, "pool"));
             StandInModel.AddConv(graph, "pool", weights, bias, "logits");
-            graph.Node.Add(StandInModel.Node("Softmax", new[] { "logits" }, "probs"));
-            graph.Node[graph.Node.Count - 1].Attribute.Add(new AttributeProto { Name = "axis", Type = AttributeProto.Types.AttributeType.Int, I = 1 });
+            NodeProto softmax = StandInModel.Node("Softmax", new[] { "logits" }, "probs");
+            softmax.Attribute.Add(new AttributeProto { Name = "axis", Type = AttributeProto.Types.AttributeType.Int, I = 1 });
+            graph.Node.Add(softmax);
             graph.Node.Add(StandInModel.Node("Flatten", new[] { "probs" }, output));
             return StandInModel.ToBytes(graph);
         }
