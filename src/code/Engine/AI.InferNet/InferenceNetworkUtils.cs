@@ -27,7 +27,7 @@ namespace AI.InferNet
         internal static extern bool SelectNeededBoxes(ref YoloDetectInput input);
         #endregion
 
-        #region MaskProcessUtils_CvCore.dll
+        #region MaskProcessUtilsCvCore.dll
         [DllImport("MaskProcessUtilsCvCore.dll", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.I1)]
         internal static extern bool PostProcessOneMaskForSemanticSeg(IntPtr origMaskData, StructMoldedImageMetas imageMetas, float threshold, StructContourSelectParam contourSelectParam, Int32[] contourLen, IntPtr contourPoints, float[] confidence);
@@ -199,8 +199,8 @@ namespace AI.InferNet
 
                     //Step 2,  according to post process parameters, select valid contours
                     Int32 contMinAreaInOrigImg = 0, contMaxAreaInOrigImg = origTSize, contMinAreaInMask = 0, contMaxAreaInMask = netInputTSize;
-                    var slsppp = postProcessParams[i];
-                    foreach (var laSelectInfo in slsppp.LesionAreaRequirements)
+                    var segPostProcessParams = postProcessParams[i];
+                    foreach (var laSelectInfo in segPostProcessParams.LesionAreaRequirements)
                     {
                         switch (laSelectInfo.LesionAreaThresholdType)
                         {
@@ -228,14 +228,14 @@ namespace AI.InferNet
                         ContMaxAreaInMask = contMaxAreaInMask,
                         ContMinAreaInOrigImg = contMinAreaInOrigImg,
                         ContMaxAreaInOrigImg = contMaxAreaInOrigImg,
-                        MaxNumContour = slsppp.MaxLesionCount,
+                        MaxNumContour = segPostProcessParams.MaxLesionCount,
                     };
 
                     //Step 3, do post transform to extracted non-zero point, and do contour refine
-                    Int32[] contourLen = new Int32[slsppp.MaxLesionCount];
+                    Int32[] contourLen = new Int32[segPostProcessParams.MaxLesionCount];
                     //Allocate maximum contour points array length
                     StructMyPoint[] contourPoints = new StructMyPoint[origTSize];
-                    float[] contourConfidence = new float[slsppp.MaxLesionCount];
+                    float[] contourConfidence = new float[segPostProcessParams.MaxLesionCount];
 
                     //determine data adress
                     float[] origMaskData = new float[netInputTSize];
@@ -292,7 +292,7 @@ namespace AI.InferNet
                     {
                         //Step 4, convert to IDiagResult type
                         int startIdx = 0;
-                        for (int j = 0; j < slsppp.MaxLesionCount; j++)
+                        for (int j = 0; j < segPostProcessParams.MaxLesionCount; j++)
                         {
                             var contourNum = contourLen[j];
                             if (contourNum > 0)
@@ -311,10 +311,10 @@ namespace AI.InferNet
                                 var boundingBox = simpleContour.BoundingBox;
 
                                 var confidence = contourConfidence[j];
-                                IDetectedObject lu =
+                                IDetectedObject diagResult =
                                     new DetectedObject(i, confidence, boundingBox, simpleContour);
 
-                                diagResults.Add(lu);
+                                diagResults.Add(diagResult);
                             }
                         }
                     }
@@ -340,11 +340,11 @@ namespace AI.InferNet
                         contourPoints[j].Y = diagResults[i].Contour.OuterContours[0].Points[j].Y;
                     }
 
-                    var handleOrigMaskData = GCHandle.Alloc(contourPoints, GCHandleType.Pinned);
-                    var ptrOrigMaskData = handleOrigMaskData.AddrOfPinnedObject();
-                    contourHandleArray[i] = handleOrigMaskData;
+                    var handleContourPoints = GCHandle.Alloc(contourPoints, GCHandleType.Pinned);
+                    var ptrContourPoints = handleContourPoints.AddrOfPinnedObject();
+                    contourHandleArray[i] = handleContourPoints;
 
-                    oneContourStatus.CtrPts = ptrOrigMaskData;
+                    oneContourStatus.CtrPts = ptrContourPoints;
                     contourStatusArray[i] = oneContourStatus;
                 }
                 
@@ -375,19 +375,19 @@ namespace AI.InferNet
                     else if (oneStatus.Status == InferenceNetworkUtils.EnumContourStatus.Modify)
                     {
                         Point2D[] cPointArray = new Point2D[oneStatus.CtrLen];
-                        var cPointCs2 = (StructMyPoint[])contourHandleArray[i].Target;
+                        var modifiedPoints = (StructMyPoint[])contourHandleArray[i].Target;
                         for (int j = 0; j < oneStatus.CtrLen; j++)
                         {
-                            cPointArray[j].X = cPointCs2[j].X;
-                            cPointArray[j].Y = cPointCs2[j].Y;
+                            cPointArray[j].X = modifiedPoints[j].X;
+                            cPointArray[j].Y = modifiedPoints[j].Y;
                         }
                         SimpleContour modifiedContour = new SimpleContour(new ContourPoints(cPointArray));
                         var boundingBox = modifiedContour.BoundingBox;
 
                         float oldConfidence = diagResults[i].Confidence;
-                        IDetectedObject lu =
+                        IDetectedObject diagResult =
                             new DetectedObject(diagResults[i].Label, oldConfidence, boundingBox, modifiedContour);
-                        diagResults[i] = lu;
+                        diagResults[i] = diagResult;
                     }
                 }
 
@@ -577,9 +577,9 @@ namespace AI.InferNet
                     var boundingBox = detectedResults[i].BoundingBox;
                     var contour = detectedResults[i].Contour;
 
-                    IDetectedObject lu =
+                    IDetectedObject diagResult =
                         new DetectedObject(cls, confidence, boundingBox, contour);
-                    postProcessedResults.Add(lu);                    
+                    postProcessedResults.Add(diagResult);                    
                 }
             }
 
@@ -738,10 +738,10 @@ namespace AI.InferNet
                     var boundingBox = simpleContour.BoundingBox;
 
                     var confidence = confidencePerContourDst[j];
-                    IDetectedObject lu =
+                    IDetectedObject diagResult =
                         new DetectedObject(labelPerContourDst[j], confidence, boundingBox, simpleContour);
 
-                    diagResults.Add(lu);
+                    diagResults.Add(diagResult);
                 }
             }
 
@@ -925,9 +925,9 @@ namespace AI.InferNet
                     var boundingBox = detectedResults[i].BoundingBox;
                     var contour = detectedResults[i].Contour;
 
-                    IDetectedObject lu =
+                    IDetectedObject diagResult =
                         new DetectedObject(cls, confidence, boundingBox, contour);
-                    retainedResults.Add(lu);
+                    retainedResults.Add(diagResult);
                 }
             }
 
@@ -1198,7 +1198,6 @@ namespace AI.InferNet
             {
                 //生成的结果为：[batch,maxdet*output_dim]；output_dim = l+r+wh+obj+cls [x1,y1,x2,y2,conf,class]
 
-                float[] detectResults = allDetectedResults;
                 var clsIdx = objectDetectionDataOrders[EnumObjectDetectionOutputDataType.ClassId];
                 var confidenceIdx = objectDetectionDataOrders[EnumObjectDetectionOutputDataType.Confidence];
                 var boxLeftIdx = objectDetectionDataOrders[EnumObjectDetectionOutputDataType.NormBoxLeft];
@@ -1208,12 +1207,12 @@ namespace AI.InferNet
                 int detDataNum = yoloMetas.MaxDet;
                 for (int i = 0; i < detDataNum; i++)
                 {
-                    var detCls = (int)detectResults[i * objectDetectionDataLength + clsIdx];
-                    var detConfidence = detectResults[i * objectDetectionDataLength + confidenceIdx];
-                    var detNormBoxLeft = detectResults[i * objectDetectionDataLength + boxLeftIdx];
-                    var detNormBoxTop = detectResults[i * objectDetectionDataLength + boxTopIdx];
-                    var detNormBoxRight = detectResults[i * objectDetectionDataLength + boxRightIdx];
-                    var detNormBoxBottom = detectResults[i * objectDetectionDataLength + boxBottomIdx];
+                    var detCls = (int)allDetectedResults[i * objectDetectionDataLength + clsIdx];
+                    var detConfidence = allDetectedResults[i * objectDetectionDataLength + confidenceIdx];
+                    var detNormBoxLeft = allDetectedResults[i * objectDetectionDataLength + boxLeftIdx];
+                    var detNormBoxTop = allDetectedResults[i * objectDetectionDataLength + boxTopIdx];
+                    var detNormBoxRight = allDetectedResults[i * objectDetectionDataLength + boxRightIdx];
+                    var detNormBoxBottom = allDetectedResults[i * objectDetectionDataLength + boxBottomIdx];
                     var denormBox = DenormBox(
                         detNormBoxLeft, detNormBoxTop, detNormBoxRight, detNormBoxBottom, imageMetas);
                     if (!denormBox.IsEmpty())
@@ -1287,17 +1286,17 @@ namespace AI.InferNet
             StructMyPoint[] pointPerContourOut = new StructMyPoint[roiContourLen1 + totalPointNumROI2];
             int[] contourDstPerCtrNum = new int[contourSrc2num];
 
-            var origImageHandle = GCHandle.Alloc(roiContourPoints, GCHandleType.Pinned);
-            var origImageDataAddr = origImageHandle.AddrOfPinnedObject();
+            var roiContourHandle = GCHandle.Alloc(roiContourPoints, GCHandleType.Pinned);
+            var roiContourPointsAddr = roiContourHandle.AddrOfPinnedObject();
 
             var contourHandle = GCHandle.Alloc(roiContourPoints2, GCHandleType.Pinned);
             var nativeContourPointsAddr = contourHandle.AddrOfPinnedObject();
-            bool status = InferenceNetworkUtils.PostProcessCompleteOrganOrPruneLesionContour(origImageDataAddr, roiContourLen1, nativeContourPointsAddr,
+            bool status = InferenceNetworkUtils.PostProcessCompleteOrganOrPruneLesionContour(roiContourPointsAddr, roiContourLen1, nativeContourPointsAddr,
                 roiContourLen2, contourSrc2num, image.ROIs[1].BoundingBox.Width, image.ROIs[1].BoundingBox.Height, completeOrPrune,
                 contourDstOut, ref contourDstLength, pointPerContourOut, contourDstPerCtrNum);
-            if (origImageHandle.IsAllocated)
+            if (roiContourHandle.IsAllocated)
             {
-                origImageHandle.Free();
+                roiContourHandle.Free();
             }
 
             if (contourHandle.IsAllocated)
@@ -1309,33 +1308,33 @@ namespace AI.InferNet
             {
                 if (completeOrPrune)   //输出到ROIs[0]上
                 {
-                    Point2D[] POPerContourDst = new Point2D[contourDstLength];
+                    Point2D[] pointsPerContourDst = new Point2D[contourDstLength];
                     for (int i = 0; i < contourDstLength; i++)
                     {
-                        POPerContourDst[i].X = contourDstOut[i].X;
-                        POPerContourDst[i].Y = contourDstOut[i].Y;
+                        pointsPerContourDst[i].X = contourDstOut[i].X;
+                        pointsPerContourDst[i].Y = contourDstOut[i].Y;
                     }
 
-                    image.ROIs[0].ExternalContours[0].Points = POPerContourDst;
+                    image.ROIs[0].ExternalContours[0].Points = pointsPerContourDst;
                 }
                 else   //输出到每一个目标轮廓上
                 {
                     int startIdx = 0;
                     for (int i = 0; i < contourDstPerCtrNum.Length; i++)
                     {
-                        Point2D[] POPerContourDst = new Point2D[contourDstPerCtrNum[i]];
+                        Point2D[] pointsPerContourDst = new Point2D[contourDstPerCtrNum[i]];
                         for (int j = 0; j < contourDstPerCtrNum[i]; j++)
                         {
-                            POPerContourDst[j].X = pointPerContourOut[j + startIdx].X;
-                            POPerContourDst[j].Y = pointPerContourOut[j + startIdx].Y;
+                            pointsPerContourDst[j].X = pointPerContourOut[j + startIdx].X;
+                            pointsPerContourDst[j].Y = pointPerContourOut[j + startIdx].Y;
                         }
 
                         startIdx = startIdx + contourDstPerCtrNum[i];
 
                         if (contourDstPerCtrNum[i] > 0)
                         {
-                            detectedResults[i].Contour.OuterContours[0].Points = POPerContourDst;
-                            detectedResults[i].Contour.Contours[0].Points = POPerContourDst;
+                            detectedResults[i].Contour.OuterContours[0].Points = pointsPerContourDst;
+                            detectedResults[i].Contour.Contours[0].Points = pointsPerContourDst;
                         }
                     }
                 }
