@@ -60,9 +60,9 @@ namespace AI.InferNet.Belvaza.Thyroid
 					inputVariableShape, outputVariableShape);
 			}
 			int outputLength = 1;
-			foreach (int var in _outputVariableShape)
+			foreach (int value in _outputVariableShape)
 			{
-				outputLength *= var;
+				outputLength *= value;
 			}
 
 			_detectedResultData = new float[outputLength];
@@ -240,9 +240,9 @@ namespace AI.InferNet.Belvaza.Thyroid
 			_inputTensorNames = new string[] {this._inputVariableName};
 			_outputTensorNames = new string[] {this._outputVariableName};
 			int outputLength = 1;
-			foreach (int var in _outputVariableShape)
+			foreach (int value in _outputVariableShape)
 			{
-				outputLength *= var;
+				outputLength *= value;
 			}
 
 			_detectedResultData = new float[outputLength];

@@ -253,9 +253,9 @@ namespace AI.InferNet.Belvaza.Thyroid
                 {
                     if (detectedObject.Label == 3 || detectedObject.Label == 4 || detectedObject.Label == 5 || detectedObject.Label == 6)
                     {
-                        bool hasContour = true;
+                        bool contours1AsGroup = true;
                         InferenceNetworkUtils.StructCppContourIouIosDistanceInfo[] allStructCppContourIouIosDistanceInfo;
-                        if (hasContour)
+                        if (contours1AsGroup)
                         {
                             allStructCppContourIouIosDistanceInfo = new InferenceNetworkUtils.StructCppContourIouIosDistanceInfo[1];
                         }
@@ -300,10 +300,10 @@ namespace AI.InferNet.Belvaza.Thyroid
                         }
 
                         GCHandle gcHOrganContourPoints = GCHandle.Alloc(organContourPoints, GCHandleType.Pinned);
-                        IntPtr prtOrganContourPoints = gcHOrganContourPoints.AddrOfPinnedObject();
+                        IntPtr ptrOrganContourPoints = gcHOrganContourPoints.AddrOfPinnedObject();
                         GCHandle gcHObjectContourPoints = GCHandle.Alloc(myPoints, GCHandleType.Pinned);
-                        IntPtr prtObjectContourPoints = gcHObjectContourPoints.AddrOfPinnedObject();
-                        bool isPostProcessingSucceed = InferenceNetworkUtils.PostProcessContourShortestDistanceAndIouIos(organContoursCount, prtOrganContourPoints, organContoursPointsCount, prtObjectContourPoints, myPointsLength, origWidth, origHeight, hasContour, allStructCppContourIouIosDistanceInfo);
+                        IntPtr ptrObjectContourPoints = gcHObjectContourPoints.AddrOfPinnedObject();
+                        bool isPostProcessingSucceed = InferenceNetworkUtils.PostProcessContourShortestDistanceAndIouIos(organContoursCount, ptrOrganContourPoints, organContoursPointsCount, ptrObjectContourPoints, myPointsLength, origWidth, origHeight, contours1AsGroup, allStructCppContourIouIosDistanceInfo);
                         if (gcHOrganContourPoints.IsAllocated)
                         {
                             gcHOrganContourPoints.Free();

@@ -100,16 +100,16 @@ namespace AI.InferNet.Belvaza.Breast
             _iouFltthDiffCls = 0.3f;
             _iosFltthDiffCls = 0.3f;
 
-            ConfidenceMapInfo f = new ConfidenceMapInfo(0.45f, 1.0f, 0.50f, 0.95f);
+            ConfidenceMapInfo mapInfo = new ConfidenceMapInfo(0.45f, 1.0f, 0.50f, 0.95f);
             _confidenceMapInfo = new Dictionary<int, ConfidenceMapInfo>()
             {
-                {1,f },
-                {2,f },
-                {3,f },
-                {4,f },
-                {5,f },
-                {6,f },
-                {7,f }
+                {1,mapInfo },
+                {2,mapInfo },
+                {3,mapInfo },
+                {4,mapInfo },
+                {5,mapInfo },
+                {6,mapInfo },
+                {7,mapInfo }
             };
         }
     }

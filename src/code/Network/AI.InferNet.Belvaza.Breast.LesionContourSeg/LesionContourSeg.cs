@@ -25,16 +25,16 @@ namespace AI.InferNet.Belvaza.Breast
         /// <param name="image"></param>
         public override IDetectedObject[] PostProcess(InferenceNetworkInputImage image)
         {
-            IDetectedObject[] detectedObjectsPreProcessed = base.PostProcess(image);
+            IDetectedObject[] baseDetectedObjects = base.PostProcess(image);
             if (image.ROIs.Length < 2)
             {
                 throw new Exception("the length of image.ROIs should be no less than 2 for AI.InferNet.Belvaza.Breast.LesionContourSeg");
             }
 
             List<IDetectedObject> detectedObjects = new List<IDetectedObject>();
-            for (int i = 0; i < detectedObjectsPreProcessed.Length; i++)
+            for (int i = 0; i < baseDetectedObjects.Length; i++)
             {
-                detectedObjects.Add(detectedObjectsPreProcessed[i]);
+                detectedObjects.Add(baseDetectedObjects[i]);
             }
             return InferenceNetworkUtils.CompleteOrganOrPruneLesionContour(image, detectedObjects, true).ToArray();
         }

@@ -31,8 +31,8 @@ namespace AI.InferNet.Belvaza.Liver
         /// <returns></returns>
         public override IDetectedObject[] PostProcess(InferenceNetworkInputImage image)
         {
-            List<IDetectedObject> result0 = new List<IDetectedObject>(base.PostProcess(image));
-            return InferenceNetworkUtils.PostProcessRemoveOutOfRangeContours(image, result0, _imageMetas, 0.6f).ToArray();
+            List<IDetectedObject> detectedResults = new List<IDetectedObject>(base.PostProcess(image));
+            return InferenceNetworkUtils.PostProcessRemoveOutOfRangeContours(image, detectedResults, _imageMetas, 0.6f).ToArray();
         }
 
         /// <summary>
