@@ -34,7 +34,7 @@ namespace AI.Common
             {
                 return confidence;
             }
-            return (float)((_maximumThreshold - _minimumThreshold) * (confidence - _minConfidence) / (_maxConfidence - _minConfidence) + _minimumThreshold);
+            return (_maximumThreshold - _minimumThreshold) * (confidence - _minConfidence) / (_maxConfidence - _minConfidence) + _minimumThreshold;
         }
 
         /// <summary>
