@@ -258,10 +258,10 @@ namespace AI.InferNet
         /// <param name="imageMetas">roi参数</param>
         private void CalcResizeImageMetas(ref MoldedImageMetas imageMetas)
         {
-            //矩形roi的宽高比
-            double ratioOfROIRect = (double)imageMetas.ROIRectWidth / imageMetas.NetImgInputWidth;
-            //网络输入图片的宽高比
-            double ratioOfInputImage = (double)imageMetas.ROIRectHeight / imageMetas.NetImgInputHeight;
+            //ROI宽度与网络输入宽度之比
+            double widthRatio = (double)imageMetas.ROIRectWidth / imageMetas.NetImgInputWidth;
+            //ROI高度与网络输入高度之比
+            double heightRatio = (double)imageMetas.ROIRectHeight / imageMetas.NetImgInputHeight;
             switch (_resizeMode)
             {
                 case EnumResizeMode.Warp:
@@ -275,16 +275,16 @@ namespace AI.InferNet
                     {
                         int innerImageWidth;
                         int innerImageHeight;
-                        if (ratioOfROIRect > ratioOfInputImage) //ROI在横向上比较长，将长边对齐后在竖直方向pad
+                        if (widthRatio > heightRatio) //ROI在横向上比较长，将长边对齐后在竖直方向pad
                         {
-                            ratioOfInputImage = ratioOfROIRect;
+                            heightRatio = widthRatio;
                             innerImageWidth = imageMetas.NetImgInputWidth;
-                            innerImageHeight = (int)Math.Round(imageMetas.ROIRectHeight / ratioOfInputImage);
+                            innerImageHeight = (int)Math.Round(imageMetas.ROIRectHeight / heightRatio);
                         }
                         else //ROI在竖直方向上较长，将长边对齐后在横向方向pad
                         {
-                            ratioOfROIRect = ratioOfInputImage;
-                            innerImageWidth = (int)Math.Round(imageMetas.ROIRectWidth / ratioOfROIRect);
+                            widthRatio = heightRatio;
+                            innerImageWidth = (int)Math.Round(imageMetas.ROIRectWidth / widthRatio);
                             innerImageHeight = imageMetas.NetImgInputHeight;
                         }
                         imageMetas.MoldLeft = (imageMetas.NetImgInputWidth - innerImageWidth) / 2;
@@ -297,18 +297,18 @@ namespace AI.InferNet
                 case EnumResizeMode.FitSmallSizeAndCrop:
                     {
                         int pixelsToChange;
-                        if (ratioOfROIRect > ratioOfInputImage) //ROI在横向上比较长，将ROI的短边放缩到网络图片的大小，然后从两边剪裁ROI
+                        if (widthRatio > heightRatio) //ROI在横向上比较长，将ROI的短边放缩到网络图片的大小，然后从两边剪裁ROI
                         {
-                            ratioOfROIRect = ratioOfInputImage;
-                            int cropedImageWidth = (int)Math.Round(imageMetas.NetImgInputWidth * ratioOfROIRect);
+                            widthRatio = heightRatio;
+                            int cropedImageWidth = (int)Math.Round(imageMetas.NetImgInputWidth * widthRatio);
                             pixelsToChange = (imageMetas.ROIRectWidth - cropedImageWidth) / 2;
                             imageMetas.ROIRectLeft += pixelsToChange;
                             imageMetas.ROIRectWidth = cropedImageWidth;
                         }
                         else //ROI在竖直方向上较长，将ROI的短边放缩到网络图片的大小，然后从中间剪裁ROI
                         {
-                            ratioOfInputImage = ratioOfROIRect;
-                            int cropedImageHeight = (int)Math.Round(imageMetas.NetImgInputHeight * ratioOfInputImage);
+                            heightRatio = widthRatio;
+                            int cropedImageHeight = (int)Math.Round(imageMetas.NetImgInputHeight * heightRatio);
                             pixelsToChange = (imageMetas.ROIRectHeight - cropedImageHeight) / 2;
                             imageMetas.ROIRectTop += pixelsToChange;
                             imageMetas.ROIRectHeight = cropedImageHeight;

@@ -63,7 +63,7 @@ namespace AI.InferNet
             float boxConfThres, float clsConfThres, float minBoxRatio,
             int postProcessTopK,
             bool enableIouFilt, bool enableIosFilt, float iouFltth, float iosFltth,
-            bool enableUnion, float unionIouTh, float unionIosFilt, float unionUoBTh,
+            bool enableUnion, float unionIouTh, float unionIosTh, float unionUoBTh,
             bool enableIouFiltDiffCls, bool enableIosFiltDiffCls, float iouFltthDiffCls, float iosFltthDiffCls
             )
         {
@@ -85,7 +85,7 @@ namespace AI.InferNet
             _iosFltth = iosFltth;
             _enableUnion = enableUnion;
             _unionIouTh = unionIouTh;
-            _unionIosTh = unionIosFilt;
+            _unionIosTh = unionIosTh;
             _unionUoBTh = unionUoBTh;
             _enableIouFiltDiffCls = enableIouFiltDiffCls;
             _enableIosFiltDiffCls = enableIosFiltDiffCls;

@@ -48,13 +48,13 @@ namespace AI.InferNet
 
                 _inferSession = new InferenceSession(trainedNetwork, _sessionOption);
 
-                List<int[]> tensorShapes = new List<int[]> { _inputVariableShape };
+                List<int[]> inputTensorShapes = new List<int[]> { _inputVariableShape };
                 List<int[]> outputTensorShapes = new List<int[]> { _outputVariableShape };
 
                 _inputTensorNames = new string[] { _inputVariableName };
                 _outputTensorNames = new string[] { _outputVariableName };
 
-                InferenceNetworkUtils.CheckOnnxModel(_inferSession, _inputTensorNames, _outputTensorNames, tensorShapes, outputTensorShapes);
+                InferenceNetworkUtils.CheckOnnxModel(_inferSession, _inputTensorNames, _outputTensorNames, inputTensorShapes, outputTensorShapes);
             }
 
             int outputLength = 1;

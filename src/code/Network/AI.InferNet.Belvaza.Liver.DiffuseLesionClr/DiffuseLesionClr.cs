@@ -90,11 +90,11 @@ namespace AI.InferNet.Belvaza.Liver
 
 
 
-            DenseTensor<float> _input_value = new DenseTensor<float>(_inputDataBuffer, _inputVariableShape);
-            DenseTensor<float> _output_value = new DenseTensor<float>(_detectedResultData, _outputVariableShape);
+            DenseTensor<float> inputTensor = new DenseTensor<float>(_inputDataBuffer, _inputVariableShape);
+            DenseTensor<float> outputTensor = new DenseTensor<float>(_detectedResultData, _outputVariableShape);
 
-            _inputValue = FixedBufferOnnxValue.CreateFromTensor(_input_value);
-            _outputValue = FixedBufferOnnxValue.CreateFromTensor(_output_value);
+            _inputValue = FixedBufferOnnxValue.CreateFromTensor(inputTensor);
+            _outputValue = FixedBufferOnnxValue.CreateFromTensor(outputTensor);
             _inputValues = new FixedBufferOnnxValue[] { _inputValue };
             _outputValues = new FixedBufferOnnxValue[] { _outputValue };
 
@@ -322,11 +322,11 @@ namespace AI.InferNet.Belvaza.Liver
             }
             _detectedResultData = new float[detectdResultDataLen];
 
-            DenseTensor<float> _input_value = new DenseTensor<float>(_inputDataBuffer, _inputVariableShape);
-            DenseTensor<float> _output_value = new DenseTensor<float>(_detectedResultData, _outputVariableShape);
+            DenseTensor<float> inputTensor = new DenseTensor<float>(_inputDataBuffer, _inputVariableShape);
+            DenseTensor<float> outputTensor = new DenseTensor<float>(_detectedResultData, _outputVariableShape);
 
-            _inputValue = FixedBufferOnnxValue.CreateFromTensor(_input_value);
-            _outputValue = FixedBufferOnnxValue.CreateFromTensor(_output_value);
+            _inputValue = FixedBufferOnnxValue.CreateFromTensor(inputTensor);
+            _outputValue = FixedBufferOnnxValue.CreateFromTensor(outputTensor);
             _inputValues = new FixedBufferOnnxValue[] { _inputValue };
             _outputValues = new FixedBufferOnnxValue[] { _outputValue };
 
