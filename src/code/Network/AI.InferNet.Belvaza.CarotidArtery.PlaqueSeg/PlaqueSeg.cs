@@ -99,10 +99,10 @@ namespace AI.InferNet.Belvaza.CarotidArtery
                 },1)}
             };
 
-            ConfidenceMapInfo f = new ConfidenceMapInfo(0.5f, 1.0f, 0.5f, 0.9f);
+            ConfidenceMapInfo mapInfo = new ConfidenceMapInfo(0.5f, 1.0f, 0.5f, 0.9f);
             _confidenceMapInfo = new Dictionary<int, ConfidenceMapInfo>()
             {
-                {1,f },
+                {1,mapInfo },
             };
         }
 
