@@ -41,6 +41,7 @@ namespace AI.InferNet.Belvaza.Thyroid
 			}
 
 			int cpuThreadsNum = Convert.ToInt32(config.GetConfig(Common.EnumInferenceConfigKey.CPU_THREADS_NUM, device));
+			_sessionOption?.Dispose();
 			_sessionOption = new SessionOptions() {InterOpNumThreads = cpuThreadsNum, IntraOpNumThreads = cpuThreadsNum};
 			lock(_modelLocker)
 			{

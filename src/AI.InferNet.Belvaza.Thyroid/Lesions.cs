@@ -76,12 +76,12 @@ namespace AI.InferNet.Belvaza.Thyroid
             List<byte[]> fileDataDecrypted = ModelFileHelper.DeserializeModelDatas(networkFile);
             if (fileDataDecrypted.Count != 2)
             {
-                throw new ArgumentException("fileDataDecrypted", "The expected fileDataDecrypted is a combination of 2 subNet, but got " + fileDataDecrypted.Count + ".");
+                throw new ArgumentException("The expected fileDataDecrypted is a combination of 2 subNet, but got " + fileDataDecrypted.Count + ".", "fileDataDecrypted");
             }
 
             if (fileDataDecrypted[0].Length == fileDataDecrypted[1].Length)
             {
-                throw new ArgumentException("modelSize", "The subNet size should be diffrent from each other.");
+                throw new ArgumentException("The subNet size should be diffrent from each other.", "modelSize");
             }
             byte[] focalModel = null, diffuseModel = null;
             if ((_focalModelBiggerThanDiffuseModel && fileDataDecrypted[0].Length > fileDataDecrypted[1].Length) ||

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Reflection;
 using AI.Common;
+using AI.InferNet.Examples;
+using Microsoft.ML.OnnxRuntime;
+using Onnx;
 using Xunit;
 
 namespace AI.InferNet.Tests
@@ -40,7 +44,9 @@ namespace AI.InferNet.Tests
             foreach (IInferenceNetwork network in networks)
             {
                 File.WriteAllBytes(Path.Combine(_netsDir, network.NetworkName), new byte[] { 1, 2, 3 });
-                Assert.Throws<ArgumentException>(() => network.LoadNetwork(new InferenceConfig(), EnumDeviceType.CPU, _netsDir));
+                ArgumentException error = Assert.Throws<ArgumentException>(() => network.LoadNetwork(new InferenceConfig(), EnumDeviceType.CPU, _netsDir));
+                Assert.StartsWith("Unexpected parameter data file(", error.Message);
+                Assert.Equal("netFilePath", error.ParamName);
                 Assert.False(network.NetworkLoaded);
             }
         }
@@ -62,8 +68,48 @@ namespace AI.InferNet.Tests
         }
 
         [Fact]
-        public void ThreadCountBelowOneIsRefused()
+        public void ModelWithNonFloatInputIsRefused()
         {
+            GraphProto graph = StandInModel.NewGraph("input.1", new long[] { 1, 3, 256, 256 }, "740", new long[] { 1, 3, 256, 256 });
+            graph.Input[0].Type.TensorType.ElemType = (int)TensorProto.Types.DataType.Int64;
+            NodeProto cast = StandInModel.Node("Cast", new[] { "input.1" }, "740");
+            cast.Attribute.Add(new AttributeProto { Name = "to", Type = AttributeProto.Types.AttributeType.Int, I = (int)TensorProto.Types.DataType.Float });
+            graph.Node.Add(cast);
+
+            ArgumentException error = Assert.Throws<ArgumentException>(() =>
+                Helpers.Loaded(new Belvaza.Organ.BreastGlandSeg(), StandInModel.ToBytes(graph)));
+            Assert.StartsWith("The expected input tensor type is float, but got System.Int64.", error.Message);
+            Assert.Equal("inputTensorType", error.ParamName);
+        }
+
+        [Fact]
+        public void LoadingAgainReleasesThePreviousSessionOptions()
+        {
+            FieldInfo sessionOption = typeof(InferNetOnnxBasic).GetField("_sessionOption", BindingFlags.NonPublic | BindingFlags.Instance);
+            var networks = new (InferNetOnnxBasic, byte[])[]
+            {
+                (new Belvaza.Organ.BreastGlandSeg(), StandInModel.Segmentation("input.1", 3, 256, 256, "740", new float[2, 3], new float[2])),
+                (new Belvaza.Thyroid.CalcificationSeg(), StandInModel.Segmentation("input.1", 4, 320, 320, "644", new float[2, 4], new float[2])),
+                (new Belvaza.Liver.DiffuseLesionClr(), Helpers.Classifier("input.1", 4, 224, "564", new float[5, 4], new float[5])),
+            };
+            foreach (var (network, model) in networks)
+            {
+                SessionOptions first = (SessionOptions)sessionOption.GetValue(Helpers.Loaded(network, model));
+                Helpers.Loaded(network, model);
+                Assert.True(first.IsClosed);
+                Assert.False(((SessionOptions)sessionOption.GetValue(network)).IsClosed);
+            }
+        }
+
+        [Fact]
+        public void ThreadCountIsKeptPerConfigAndBelowOneIsRefused()
+        {
+            InferenceConfig two = new InferenceConfig(), three = new InferenceConfig();
+            two.SetConfig(EnumInferenceConfigKey.CPU_THREADS_NUM, "2", EnumDeviceType.CPU);
+            three.SetConfig(EnumInferenceConfigKey.CPU_THREADS_NUM, "3", EnumDeviceType.CPU);
+            Assert.Equal("2", two.GetConfig(EnumInferenceConfigKey.CPU_THREADS_NUM, EnumDeviceType.CPU));
+            Assert.Equal("3", three.GetConfig(EnumInferenceConfigKey.CPU_THREADS_NUM, EnumDeviceType.CPU));
+
             Assert.Throws<ArgumentOutOfRangeException>(() =>
                 new InferenceConfig().SetConfig(EnumInferenceConfigKey.CPU_THREADS_NUM, "0", EnumDeviceType.CPU));
         }

@@ -79,6 +79,6 @@ namespace AI.Common
         /// <summary>
         /// CPU run thread number. Default vaule is 1.
         /// </summary>
-        private static volatile int _CPU_ThreadNum = 1;
+        private volatile int _CPU_ThreadNum = 1;
     }
 }

@@ -34,6 +34,7 @@ namespace AI.InferNet
             }
 
             int inferenceCPUThreadNum = Convert.ToInt32(config.GetConfig(EnumInferenceConfigKey.CPU_THREADS_NUM, device));
+            _sessionOption?.Dispose();
             _sessionOption = new SessionOptions() { InterOpNumThreads = inferenceCPUThreadNum, IntraOpNumThreads = inferenceCPUThreadNum };
 
             lock (_modelLocker)

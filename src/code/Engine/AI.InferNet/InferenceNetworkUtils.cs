@@ -142,8 +142,8 @@ namespace AI.InferNet
             if (actualHashVersion != netHashCode)
             {
                 throw new ArgumentException(
-                    nameof(netFilePath), 
-                    "Unexpected parameter data file(" + netFilePath + ") for the current version of AIDiagSystem");
+                    "Unexpected parameter data file(" + netFilePath + ") for the current version of AIDiagSystem",
+                    nameof(netFilePath));
             }
 
             //decrypt data
@@ -172,9 +172,9 @@ namespace AI.InferNet
             int netInputTSize = imageMetas.NetImgInputHeight * imageMetas.NetImgInputWidth;
             if (detectedResults.Length < netInputTSize * modelLabelCount)
             {
-                throw new ArgumentException("detectedResults",
+                throw new ArgumentException(
                     "Unexpected mask data length, the expected mask data length is no less than " + netInputTSize * modelLabelCount +
-                    ", but got:" + detectedResults.Length);
+                    ", but got:" + detectedResults.Length, "detectedResults");
             }
 
             int origTSize = imageMetas.OrigImgWidth * imageMetas.OrigImgHeight;
@@ -966,9 +966,9 @@ namespace AI.InferNet
                 if (inferSession.InputMetadata[inputTensorName].ElementType !=
                     typeof(float))
                 {
-                    throw new ArgumentException("inputTensorType",
+                    throw new ArgumentException(
                         ("The expected input tensor type is float, but got " +
-                         inferSession.InputMetadata[inputTensorName].ElementType + "."));
+                         inferSession.InputMetadata[inputTensorName].ElementType + "."), "inputTensorType");
                 }
             }
 
@@ -989,16 +989,16 @@ namespace AI.InferNet
 
                 if (inferSession.OutputMetadata[outputTensorName].ElementType != typeof(float))
                 {
-                    throw new ArgumentException("outputTensorType",
+                    throw new ArgumentException(
                         ("The expected output tensor type if float, but got " +
-                         inferSession.OutputMetadata[outputTensorName].ElementType + "."));
+                         inferSession.OutputMetadata[outputTensorName].ElementType + "."), "outputTensorType");
                 }
             }
 
             if (inputTensorDimensions.Count != inputTensorNames.Length)
             {
-                throw new ArgumentException("inputTensorDimensions",
-                    "The inputTensorDimensions and inputTensorNames should have the same length.");
+                throw new ArgumentException(
+                    "The inputTensorDimensions and inputTensorNames should have the same length.", "inputTensorDimensions");
             }
 
             for (int i = 0; i < inputTensorNames.Length; i++)
@@ -1007,9 +1007,9 @@ namespace AI.InferNet
                 var expectedDimensions = inputTensorDimensions[i];
                 if (dimensions.Length != expectedDimensions.Length)
                 {
-                    throw new ArgumentException("inputTensorDimensionLength",
+                    throw new ArgumentException(
                         ("The expected input tensor dimension length is " + expectedDimensions.Length +
-                         ", but got " + dimensions.Length + "."));
+                         ", but got " + dimensions.Length + "."), "inputTensorDimensionLength");
                 }
 
                 for (int j = 1; j < dimensions.Length; j++)
@@ -1017,18 +1017,18 @@ namespace AI.InferNet
                     if (dimensions[j] != expectedDimensions[j] && dimensions[j] != -1)
                     {
                         throw new ArgumentException(
-                            "inputTensorDimension", "The expected input tensor dimension is " +
+                            "The expected input tensor dimension is " +
                                                     expectedDimensions[j]
                                                     + ", but got " + dimensions[j] +
-                                                    " for the " + j + "th axis.");
+                                                    " for the " + j + "th axis.", "inputTensorDimension");
                     }
                 }
             }
 
             if (outputTensorDimensions.Count != outputTensorNames.Length)
             {
-                throw new ArgumentException("outputTensorDimensions",
-                    "The outputTensorDimensions and outputTensorNames should have the same length.");
+                throw new ArgumentException(
+                    "The outputTensorDimensions and outputTensorNames should have the same length.", "outputTensorDimensions");
             }
 
             for (int i = 0; i < outputTensorNames.Length; i++)
@@ -1037,9 +1037,9 @@ namespace AI.InferNet
                 var expectedDimensions = outputTensorDimensions[i];
                 if (dimensions.Length != expectedDimensions.Length)
                 {
-                    throw new ArgumentException("outputTensorDimensionLength",
+                    throw new ArgumentException(
                         ("The expected output tensor dimension length is " + expectedDimensions.Length +
-                         ", but got " + dimensions.Length + "."));
+                         ", but got " + dimensions.Length + "."), "outputTensorDimensionLength");
                 }
 
                 for (int j = 1; j < dimensions.Length; j++)
@@ -1047,10 +1047,10 @@ namespace AI.InferNet
                     if (dimensions[j] != expectedDimensions[j] && dimensions[j] != -1)
                     {
                         throw new ArgumentException(
-                            "outputTensorDimension", "The expected output tensor dimension is" +
+                            "The expected output tensor dimension is" +
                                                      expectedDimensions[j]
                                                      + ", but got " + dimensions[j] +
-                                                     " for the " + j + "th axis.");
+                                                     " for the " + j + "th axis.", "outputTensorDimension");
                     }
                 }
             }

@@ -59,6 +59,7 @@ namespace AI.InferNet.Belvaza.Liver
 
             //配置网络参数
             int cpuCores = Convert.ToInt32(config.GetConfig(EnumInferenceConfigKey.CPU_THREADS_NUM, device));
+            _sessionOption?.Dispose();
             _sessionOption = new SessionOptions() { InterOpNumThreads = cpuCores, IntraOpNumThreads = cpuCores };
 
             //绑定网络

@@ -123,15 +123,15 @@ namespace AI.InferNet.Belvaza.Liver
             //In this class, the combined network file should consists of 2 networks.
             if (fileDataDecrypted.Count != 2)
             {
-                throw new ArgumentException("fileDataDecrypted", "The expected fileDataDecrypted is a combination of 2 subNet, but got "
+                throw new ArgumentException("The expected fileDataDecrypted is a combination of 2 subNet, but got "
                     + fileDataDecrypted.Count.ToString()
-                    + "."
+                    + ".", "fileDataDecrypted"
                     );
             }
             //Because the focal lesion detection and diffuse lesion classification are 2 individual networks, the network data size should be diffrent from each other.
             if (fileDataDecrypted[0].Length == fileDataDecrypted[1].Length)
             {
-                throw new ArgumentException("modelSize", "The subNet size should be diffrent from each other.");
+                throw new ArgumentException("The subNet size should be diffrent from each other.", "modelSize");
             }
 
             byte[] fileFocal = null;
